@@ -116,7 +116,7 @@ namespace daldenia.PSResourceLib
 			// 決定
 			new KeyCommandMap(Keys.Enter, PSCommands.Enter, false),
 
-			// 取りみけし
+			// 取り消し
 			new KeyCommandMap(Keys.Escape, PSCommands.Cancel, false),
 
 			// 挿入
